@@ -73,9 +73,12 @@ class Lumi:
     def app(self, *args, exe=EXE):
         return self.start(["mono", exe, *args], MONO_PATH=STUBS, LD_PRELOAD=os.path.join(STUBS, "libuser32.so"))
 
-    def pair(self, server):
+    def dialog(self):
         app = self.app()
         assert window("루미 · 이 PC 연결")
+        return app
+
+    def pair(self, server, app):
         fill("https://localhost/", "office", server.code)
         assert server.expect("^paired office$") and server.expect("^heartbeat office seq=1 first=True")
         return app
@@ -111,17 +114,14 @@ def test_main_pc_start(lumi):
 
 def test_pairing(lumi):
     server = lumi.server()
-    lumi.app()
-    assert window("루미 · 이 PC 연결")
+    app = lumi.dialog()
     with socket.create_server(("127.0.0.1", 80)) as plain:
         plain.settimeout(4)
         fill("http://localhost/", "office", server.code)
         with pytest.raises(socket.timeout):
             plain.accept()
     assert not lumi.config.exists()
-    fill("https://localhost/", "office", server.code)
-    assert server.expect("^paired office$")
-    assert server.expect("^heartbeat office seq=1 first=True")
+    lumi.pair(server, app)
     assert not lumi.config.read_bytes().startswith(b"{")
     installed = lumi.home / ".config/LumiLink/LumiLink.exe"
     assert installed.exists() and f'name="LumiDeviceLink"\ntype="string">&quot;{installed}&quot;' in lumi.run_values.read_text()
@@ -129,11 +129,11 @@ def test_pairing(lumi):
 
 def test_start_from_saved_connection(lumi):
     server = lumi.server()
-    lumi.pair(server).proc.kill()
+    lumi.pair(server, lumi.dialog()).proc.kill()
     installed = str(lumi.home / ".config/LumiLink/LumiLink.exe")
-    lumi.app(exe=installed)
+    saved = lumi.app(exe=installed)
     assert server.expect("^heartbeat office seq=1 first=True", timeout=6)
-    lumi.procs[-1].kill()
+    saved.proc.kill()
     lumi.config.write_bytes(b"damaged")
     lumi.app(exe=installed)
     assert window("루미 연결")
@@ -186,7 +186,7 @@ def test_open(lumi):
 
 def test_disconnect(lumi):
     server = lumi.server()
-    app = lumi.pair(server)
+    app = lumi.pair(server, lumi.dialog())
     menu(SECOND_ITEM)
     assert window("루미")
     xdotool("mousemove", *YES, "click", "1")
