@@ -16,15 +16,18 @@ static volatile int running;
 static void *poll_display(void *unused) {
   Display *d = XOpenDisplay(NULL);
   Window root, child;
-  int x, y, last_x = -1, last_y = -1, wx, wy;
+  int x, y, last_x, last_y, wx, wy;
   unsigned mask;
   char keys[32], last_keys[32];
-  if (d) XQueryKeymap(d, last_keys);
+  if (d) {
+    XQueryPointer(d, DefaultRootWindow(d), &root, &child, &last_x, &last_y, &wx, &wy, &mask);
+    XQueryKeymap(d, last_keys);
+  }
   while (d && (hooks[0] || hooks[1])) {
     XQueryPointer(d, DefaultRootWindow(d), &root, &child, &x, &y, &wx, &wy, &mask);
     XQueryKeymap(d, keys);
     HookProc keyboard = hooks[0], mouse = hooks[1];
-    if ((x != last_x || y != last_y) && last_x != -1 && mouse) {
+    if ((x != last_x || y != last_y) && mouse) {
       struct Mouse m = { x, y, 0, 0, 0, 0 };
       mouse(0, (void *)0x200, &m);
     }
